@@ -6,7 +6,6 @@ using UnityEngine;
 
 namespace BepInEx
 {
-    [AttributeUsage(AttributeTargets.Class)]
     public class BepInPlugin : Attribute
     {
         public BepInPlugin(string guid, string name, string version) => Name = name;

@@ -1,6 +1,5 @@
-// Stand-in for the Unity engine (assembly UnityEngine), which can't be had here: only the members
-// that LanroRia and its host call. Nothing is drawn; objects, components, materials, coroutines and
-// asset bundles live in memory, and the host runs the frames through Engine.Step.
+// Stand-in for the Unity engine, which can't be had here: only what LanroRia and its host call.
+// Nothing is drawn; everything lives in memory, and the host runs the frames through Engine.Step.
 using System;
 using System.Buffers.Binary;
 using System.Collections;
@@ -21,7 +20,7 @@ namespace UnityEngine
         internal static readonly List<Object> destroyed = new List<Object>();
         private static float time;
 
-        // One frame: advance the time, resume the coroutines that are due, then carry out the frame's Destroy calls.
+        // One frame: the time advances, due coroutines resume, then the frame's Destroy calls are carried out.
         public static void Step(float deltaTime)
         {
             time += deltaTime;
@@ -49,8 +48,7 @@ namespace UnityEngine
             time = 0f;
         }
 
-        // Runs the coroutine to its next yield. WaitForSeconds resumes it once that much time has passed,
-        // any other yield on the next frame.
+        // After WaitForSeconds the coroutine resumes once that much time has passed, else on the next frame.
         internal static void Run(IEnumerator routine)
         {
             if (routine.MoveNext())
@@ -65,9 +63,7 @@ namespace UnityEngine
     {
         // Every object is remembered, so FindObjectsOfTypeAll finds scene objects and loaded assets alike.
         public Object() => Engine.objects.Add(this);
-
         public virtual string name { get; set; }
-
         public static void Destroy(Object obj) => Engine.destroyed.Add(obj);
     }
 
@@ -88,7 +84,6 @@ namespace UnityEngine
         }
 
         public Scene scene { get; internal set; }
-
         public Transform transform { get; }
 
         public T AddComponent<T>() where T : Component, new()
@@ -121,7 +116,6 @@ namespace UnityEngine
     public class Component : Object
     {
         public GameObject gameObject { get; internal set; }
-
         public Transform transform => gameObject.transform;
 
         public override string name
@@ -134,11 +128,8 @@ namespace UnityEngine
     public class Transform : Component
     {
         public Transform parent { get; private set; }
-
         public Vector3 position { get; set; }
-
         public Quaternion rotation { get; set; }
-
         public Vector3 localScale { get; set; } = new Vector3(1f, 1f, 1f);
 
         // Positions and rotations are kept in world space here, so a new parent leaves them as they are.
@@ -224,15 +215,10 @@ namespace UnityEngine
         }
 
         public Shader shader { get; }
-
         public Texture mainTexture { get; set; }
-
         public bool HasProperty(string name) => shader.properties.Contains(name);
-
         public void SetColor(string name, Color value) => values[name] = value;
-
         public Color GetColor(string name) => values.TryGetValue(name, out object value) ? (Color)value : default;
-
         public void SetInt(string name, int value) => values[name] = value;
     }
 
@@ -252,9 +238,7 @@ namespace UnityEngine
 
     public class Texture : Object
     {
-        public int width { get; protected set; }
-
-        public int height { get; protected set; }
+        public int width, height;
     }
 
     public class Texture2D : Texture
@@ -275,35 +259,19 @@ namespace UnityEngine
         }
 
         public Texture2D texture { get; }
-
         public Rect rect { get; }
     }
 
     // Here a zip archive; a real bundle is built in the Unity editor.
     public class AssetBundle : Object
     {
-        private readonly Dictionary<string, byte[]> entries = new Dictionary<string, byte[]>();
+        private ZipArchive archive;
 
         public static AssetBundle LoadFromFile(string path)
         {
             try
             {
-                using (ZipArchive archive = ZipFile.OpenRead(path))
-                {
-                    AssetBundle bundle = new AssetBundle();
-
-                    foreach (ZipArchiveEntry entry in archive.Entries)
-                    {
-                        using (Stream input = entry.Open())
-                        using (MemoryStream data = new MemoryStream())
-                        {
-                            input.CopyTo(data);
-                            bundle.entries[entry.FullName.ToLower()] = data.ToArray();
-                        }
-                    }
-
-                    return bundle;
-                }
+                return new AssetBundle { archive = ZipFile.OpenRead(path) };
             }
             catch (InvalidDataException)
             {
@@ -311,30 +279,32 @@ namespace UnityEngine
             }
         }
 
-        public string[] GetAllAssetNames() => entries.Keys.ToArray();
+        public string[] GetAllAssetNames() => archive.Entries.Select(entry => entry.FullName.ToLower()).ToArray();
 
-        // The asset is a GameObject outside any scene. A PNG entry gives it a sprite of the image's size,
-        // which stands in the PNG header, so the image itself is not decoded.
+        // A GameObject outside any scene; a PNG gives it a sprite of the size in the PNG's header.
         public T LoadAsset<T>(string name) where T : Object
         {
-            if (!entries.TryGetValue(name.ToLower(), out byte[] data))
+            ZipArchiveEntry entry = archive.Entries.FirstOrDefault(e => e.FullName.ToLower() == name.ToLower());
+
+            if (entry == null)
             {
                 return null;
             }
 
             GameObject asset = new GameObject(Path.GetFileNameWithoutExtension(name));
             asset.scene = new Scene(false);
+            byte[] header = new BinaryReader(entry.Open()).ReadBytes(24);
 
-            if (data.Length >= 24 && data[1] == 'P' && data[2] == 'N' && data[3] == 'G')
+            if (header.Length == 24 && header[1] == 'P' && header[2] == 'N' && header[3] == 'G')
             {
-                Texture2D texture = new Texture2D(BinaryPrimitives.ReadInt32BigEndian(data.AsSpan(16)), BinaryPrimitives.ReadInt32BigEndian(data.AsSpan(20)));
+                Texture2D texture = new Texture2D(BinaryPrimitives.ReadInt32BigEndian(header.AsSpan(16)), BinaryPrimitives.ReadInt32BigEndian(header.AsSpan(20)));
                 asset.AddComponent<SpriteRenderer>().sprite = new Sprite(texture, new Rect(0f, 0f, texture.width, texture.height));
             }
 
             return asset as T;
         }
 
-        public void Unload(bool unloadAllLoadedObjects) => entries.Clear();
+        public void Unload(bool unloadAllLoadedObjects) => archive.Dispose();
     }
 
     public enum PrimitiveType
@@ -344,25 +314,20 @@ namespace UnityEngine
 
     public struct Rect
     {
+        public float width, height;
+
+        // The sprite's place in its texture is not kept, as nothing reads it.
         public Rect(float x, float y, float width, float height)
         {
-            this.x = x;
-            this.y = y;
             this.width = width;
             this.height = height;
         }
-
-        public float x { get; }
-
-        public float y { get; }
-
-        public float width { get; }
-
-        public float height { get; }
     }
 
     public struct Color
     {
+        public float r, g, b, a;
+
         public Color(float r, float g, float b, float a)
         {
             this.r = r;
@@ -371,19 +336,13 @@ namespace UnityEngine
             this.a = a;
         }
 
-        public float r { get; }
-
-        public float g { get; }
-
-        public float b { get; }
-
-        public float a { get; }
-
         public override string ToString() => FormattableString.Invariant($"RGBA({r:F3}, {g:F3}, {b:F3}, {a:F3})");
     }
 
     public struct Vector3
     {
+        public float x, y, z;
+
         public Vector3(float x, float y, float z)
         {
             this.x = x;
@@ -391,37 +350,27 @@ namespace UnityEngine
             this.z = z;
         }
 
-        public float x { get; }
-
-        public float y { get; }
-
-        public float z { get; }
-
         public override string ToString() => FormattableString.Invariant($"({x:F2}, {y:F2}, {z:F2})");
     }
 
     public struct Quaternion
     {
-        // Kept as Euler angles, as nothing here turns a vector by a rotation.
-        public Vector3 eulerAngles { get; private set; }
+        // Kept as Euler angles, as nothing here turns a vector.
+        public Vector3 eulerAngles;
 
         public static Quaternion Euler(float x, float y, float z) => new Quaternion { eulerAngles = new Vector3(x, y, z) };
     }
 
     public struct Bounds
     {
+        public Vector3 center, min, max;
+
         public Bounds(Vector3 center, Vector3 size)
         {
             this.center = center;
             min = new Vector3(center.x - size.x / 2f, center.y - size.y / 2f, center.z - size.z / 2f);
             max = new Vector3(center.x + size.x / 2f, center.y + size.y / 2f, center.z + size.z / 2f);
         }
-
-        public Vector3 center { get; }
-
-        public Vector3 min { get; }
-
-        public Vector3 max { get; }
     }
 }
 
