@@ -84,7 +84,7 @@ namespace LanroRia
 
                     // Exclusions are checked before the wall test, so a material named like
                     // "shipfloor" stays unpainted even though it also contains "ship".
-                    bool isUiOrEmissive =
+                    bool isExcluded =
                         matName.Contains("screen") ||
                         matName.Contains("terminal") ||
                         matName.Contains("button") ||
@@ -99,7 +99,7 @@ namespace LanroRia
                         objectName.Contains("button") ||
                         objectName.Contains("screen");
 
-                    if (isUiOrEmissive)
+                    if (isExcluded)
                     {
                         continue;
                     }
@@ -190,16 +190,16 @@ namespace LanroRia
                 return;
             }
 
-            SpriteRenderer logoSprite = logoPrefab.GetComponentInChildren<SpriteRenderer>();
+            SpriteRenderer logoRenderer = logoPrefab.GetComponentInChildren<SpriteRenderer>();
 
-            if (logoSprite == null || logoSprite.sprite == null)
+            if (logoRenderer == null || logoRenderer.sprite == null)
             {
                 Logger.LogError("Logo-prefaben mangler SpriteRenderer.");
                 bundle.Unload(false);
                 return;
             }
 
-            Sprite sprite = logoSprite.sprite;
+            Sprite sprite = logoRenderer.sprite;
             Texture2D texture = sprite.texture;
 
             if (texture == null)
@@ -242,7 +242,7 @@ namespace LanroRia
             float frontSideX = hullBounds.center.x - 4.0f;
             float backSideX = hullBounds.center.x - 3.8f;
 
-            float height = hullBounds.center.y + 0.5f;
+            float logoY = hullBounds.center.y + 0.5f;
 
             // The bounds are world-space and axis-aligned. The 0.08 offset puts each quad just
             // outside the hull's z faces so it does not sit inside the hull surface.
@@ -258,7 +258,7 @@ namespace LanroRia
 
             frontLogo.transform.position = new Vector3(
                 frontSideX,
-                height,
+                logoY,
                 frontSideZ
             );
 
@@ -275,7 +275,7 @@ namespace LanroRia
 
             backLogo.transform.position = new Vector3(
                 backSideX,
-                height,
+                logoY,
                 backSideZ
             );
 
